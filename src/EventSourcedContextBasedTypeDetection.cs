@@ -1,0 +1,30 @@
+using System;
+using System.Linq;
+using System.Text.Json;
+
+namespace MessageHandler.Runtime.TransactionalProcessing.Receiving.EventSource;
+
+/// <summary>
+/// Reads the message type name from the "What" field of the body's top-level "Context" object and
+/// resolves it through the registry.
+/// </summary>
+public class EventSourcedContextBasedTypeDetection : IDetectMessageTypes
+{
+    public Type DetectType(MessageProcessingContext context, MessageTypeRegistry registry)
+    {
+        string typename = null;
+        using JsonDocument json = JsonDocument.Parse(context.Body);
+        var contextProperty = json.RootElement
+            .EnumerateObject()
+            .FirstOrDefault(p => p.Name == "Context");
+        // When the body has no "Context" object, or it is not an object, no type is found and null
+        // is returned.
+        if (contextProperty.Value.ValueKind == JsonValueKind.Object)
+        {
+            typename = contextProperty.Value.EnumerateObject().ToList().FirstOrDefault(p => p.Name == "What").Value
+                .GetString();
+        }
+
+        return typename != null ? registry.Find(typename): null;
+    }
+}
