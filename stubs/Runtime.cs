@@ -1,4 +1,5 @@
-// Stands in for the host runtime's types that this library calls, with the called members only.
+// Stands in for the host runtime's types that this library calls, with the called members only;
+// ConsoleTracer stands in for the host's tracer.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -38,6 +39,23 @@ public class NoOpTracer : ITrace
 
     public Task Error(string message, Exception exception = null, StructuredTraceScope scope = default) =>
         Task.CompletedTask;
+}
+
+/// <summary>
+/// Writes each trace, with its exception's message where there is one, to standard error.
+/// </summary>
+public class ConsoleTracer : ITrace
+{
+    public Task Debug(string message, StructuredTraceScope scope) => Write("debug", message, null, scope);
+
+    public Task Error(string message, Exception exception = null, StructuredTraceScope scope = default) =>
+        Write("error", message, exception, scope);
+
+    private static Task Write(string level, string message, Exception exception, StructuredTraceScope scope)
+    {
+        Console.Error.WriteLine($"{level} {scope}: {message}{(exception == null ? "" : ": " + exception.Message)}");
+        return Task.CompletedTask;
+    }
 }
 
 /// <summary>
