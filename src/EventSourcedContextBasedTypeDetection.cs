@@ -17,9 +17,9 @@ public class EventSourcedContextBasedTypeDetection : IDetectMessageTypes
         var contextProperty = json.RootElement
             .EnumerateObject()
             .FirstOrDefault(p => p.Name == "Context");
-        // When the body has no "Context" object, or it is not an object, no type is found and null
-        // is returned.
-        if (contextProperty.Value.ValueKind == JsonValueKind.Object)
+        // When the body has no "Context" object, it is not an object or it has no "What", no type is
+        // found and null is returned.
+        if (contextProperty.Value.ValueKind == JsonValueKind.Object && contextProperty.Value.TryGetProperty("What", out _))
         {
             typename = contextProperty.Value.EnumerateObject().ToList().FirstOrDefault(p => p.Name == "What").Value
                 .GetString();

@@ -87,6 +87,7 @@ public class PumpTests
     [InlineData("{\"Context\":{\"What\":\"OrderPlaced\"},\"Id\":1}", typeof(OrderPlaced))]
     [InlineData("{\"Id\":1}", null)]
     [InlineData("{\"Context\":\"OrderPlaced\"}", null)]
+    [InlineData("{\"Context\":{\"Id\":1}}", null)]
     public void Detects_the_type_named_by_Context_What(string body, Type expected)
     {
         var registry = new MessageTypeRegistry();
