@@ -52,8 +52,7 @@ public class EventsourcePump : IPumpMessages
 
     public Task Start(CancellationToken cancellation)
     {
-        // Created on every start; Stop disposes it, and a late Release after that is ignored in
-        // Receiving.
+        // Created on every start; Stop waits for the slot to be free, then disposes it.
         _semaphore = new SemaphoreSlim(_maxConcurrency, _maxConcurrency);
 
         _receiving = StartReceiving(cancellation);
@@ -105,8 +104,7 @@ public class EventsourcePump : IPumpMessages
         }
         finally
         {
-            // Release may run after Stop has disposed the semaphore, so ObjectDisposedException is
-            // swallowed.
+            // Stop waits for this Release before it disposes the semaphore.
             try
             {
                 _semaphore.Release();
@@ -207,6 +205,8 @@ public class EventsourcePump : IPumpMessages
     {
         // Waits for the polling loop, which ends only once the token given to Start is canceled.
         await _receiving.ConfigureAwait(false);
+        // Then waits for a receive pass still under way, which frees the one slot when it ends.
+        await _semaphore.WaitAsync().ConfigureAwait(false);
         _semaphore?.Dispose();
     }
 }

@@ -46,12 +46,14 @@ public class PumpTests
         source.Append("Orders", Event("OrderDelivered", 4));
         var resumed = new ConcurrentQueue<string>();
         pump = CreatePump(source, new ServiceCollection());
-        await pump.OnMessage(m => { resumed.Enqueue(((RawSourcedEvent)m.Raw).EventType); return Task.CompletedTask; });
+        // The handler is still busy when Stop is called; Stop waits for it and the checkpoint save.
+        await pump.OnMessage(async m => { resumed.Enqueue(((RawSourcedEvent)m.Raw).EventType); await Task.Delay(200); });
         await pump.OnCompletion(() => Task.CompletedTask);
 
         await Run(pump, () => !resumed.IsEmpty);
 
         Assert.Equal(new[] { "OrderDelivered" }, resumed);
+        Assert.Equal(At(4), (await source.GetCheckpointStore().Load("Orders", Owner)).Offset);
     }
 
     [Fact]
@@ -122,8 +124,6 @@ public class PumpTests
 
         cancellation.Cancel();
         await pump.Stop();
-        // Stop does not wait for a receive pass already under way; give it time to end.
-        await Task.Delay(100);
     }
 
     private static DateTimeOffset At(int minute) => new(2026, 3, 1, 10, minute, 0, TimeSpan.Zero);
