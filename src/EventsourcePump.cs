@@ -193,7 +193,7 @@ public class EventsourcePump : IPumpMessages
         {
             // A failed save is only traced, so processing goes on and the same events may be
             // delivered again.
-            await _tracer.Error("Failed to store checkpoint.", scope: StructuredTraceScope.Transport);
+            await _tracer.Error("Failed to store checkpoint.", ex, scope: StructuredTraceScope.Transport);
         }
         
         await _onCompletion.Invoke();
