@@ -19,10 +19,10 @@ public class EventSourcedContextBasedTypeDetection : IDetectMessageTypes
             .FirstOrDefault(p => p.Name == "Context");
         // When the body has no "Context" object, it is not an object or it has no "What", no type is
         // found and null is returned.
-        if (contextProperty.Value.ValueKind == JsonValueKind.Object && contextProperty.Value.TryGetProperty("What", out _))
+        if (contextProperty.Value.ValueKind == JsonValueKind.Object)
         {
-            typename = contextProperty.Value.EnumerateObject().ToList().FirstOrDefault(p => p.Name == "What").Value
-                .GetString();
+            var what = contextProperty.Value.EnumerateObject().ToList().FirstOrDefault(p => p.Name == "What").Value;
+            typename = what.ValueKind == JsonValueKind.Undefined ? null : what.GetString();
         }
 
         return typename != null ? registry.Find(typename): null;
