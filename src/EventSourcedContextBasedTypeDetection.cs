@@ -21,7 +21,7 @@ public class EventSourcedContextBasedTypeDetection : IDetectMessageTypes
         // found and null is returned.
         if (contextProperty.Value.ValueKind == JsonValueKind.Object)
         {
-            var what = contextProperty.Value.EnumerateObject().ToList().FirstOrDefault(p => p.Name == "What").Value;
+            var what = contextProperty.Value.EnumerateObject().FirstOrDefault(p => p.Name == "What").Value;
             typename = what.ValueKind == JsonValueKind.Undefined ? null : what.GetString();
         }
 
