@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MessageHandler.EventSourcing;
-using MessageHandler.Runtime;
 
 namespace MessageHandler.Runtime.TransactionalProcessing.Receiving.EventSource;
 
