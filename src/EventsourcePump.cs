@@ -104,13 +104,7 @@ public class EventsourcePump : IPumpMessages
         finally
         {
             // Stop waits for this Release before it disposes the semaphore.
-            try
-            {
-                _semaphore.Release();
-            }
-            catch (ObjectDisposedException)
-            {
-            }
+            _semaphore.Release();
         }
     }
 
